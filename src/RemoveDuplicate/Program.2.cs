@@ -34,6 +34,8 @@ namespace RemoveDuplicate
                     return;
                 }
                 libedbutil.Util.WriteTrace("After exemutex", ref ClsData.sAppData, false, ClsData.MailTrace);
+                monitThread = new System.Threading.Thread(MonitorParentProcess) { IsBackground = true };
+                monitThread.Start();
 
                 libedbutil.Util.WriteTxtFile(libedbutil.Util.FormatFolderPath(strMailCleanUpPath) + "pstexelaunched.dat", "1", System.Text.Encoding.UTF8);
 

@@ -47,7 +47,7 @@ namespace RemoveDuplicate
                 {
                     // The settings file is read only if it exists. With no file the table stays
                     // empty and every option below keeps its prior value.
-                    Util.ReadHashtableFromFile(ClsData.sAppDataJobFldPath + ClsData.REM_DUPLICATE_DATA_FILE, ref ClsData.HSH_REM_DUPLICATE);
+                    Util.ReadHashtableFromFile(Util.FormatFolderPath(ClsData.sAppDataJobFldPath) + ClsData.REM_DUPLICATE_DATA_FILE, ref ClsData.HSH_REM_DUPLICATE);
                 }
                 if (ClsData.HSH_REM_DUPLICATE.Count > 0)
                 {
@@ -251,7 +251,8 @@ namespace RemoveDuplicate
                 {
                     return true;
                 }
-                sFolderPath = Util.FormatFolderPath(sFolderPath);
+                // EWS folder paths always use backslashes, whatever the local directory separator.
+                sFolderPath = sFolderPath.TrimEnd('\\') + "\\";
                 //Determine based on the whether the key exists
                 foreach (string keyval in EXCLUDE_SUFLD_LIST.Keys)
                 {
@@ -714,7 +715,6 @@ namespace RemoveDuplicate
                 sbuilder.Append("^split^");
                 if (!string.IsNullOrEmpty(sDst))
                 {
-                    sbuilder.Append("DST:");
                     if (ClsData.O365_LIVEEXCH_CON_METHOD_SRC == "2")
                         sbuilder.Append("DST:Processing public folder mailbox " + sDst);
                     else if (ClsData.O365_LIVEEXCH_CON_METHOD_SRC == "3")
