@@ -17,6 +17,8 @@ namespace RemoveDuplicate
         public static void RemoveDuplicatesFromOffice365ExchangeMailbox(string sObleZoAppDataPath)
         {
             ExchangeService service = ClsData.OFFICE365_SERVICE;
+            // Until it reaches a mailbox, a resumed run is still at the one it resumes from.
+            ClsData.sMailboxnameSrc = ClsData.PrvMailboxname;
             // A relaunched run waits out the throttle time, counted from the error that relaunched it.
             while (ClsData.bRetainLogFile && ClsData.AVOID_THROTTLE && !ClsData.CANCEL_OPERATION && (DateTime.Now - ClsData.INIT_RLAUNCH_ERR_TIME).TotalSeconds < ClsData.CONST_THROTTLE_TIME)
             {
