@@ -36,7 +36,7 @@ namespace libedbutil
 
         public static void WriteTxtFile(string sPath, string sText, Encoding encoding)
         {
-            File.WriteAllText(sPath, sText, encoding);
+            binary_writer_encode(sPath, sText, encoding);
         }
 
         public static string ReadTxtFile(string sPath, Encoding encoding, bool bDecode)
