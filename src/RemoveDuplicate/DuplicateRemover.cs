@@ -46,10 +46,12 @@ namespace RemoveDuplicate
             {
                 ClsData.o365ConnError = "Unable to connect: " + ex1.Message;
                 ClsRemDuplicate.ErrorDataFormatting(ClsData.o365ConnError);
-                ClsRemDuplicate.GenerateReport("", "", true, ClsData.HSH_REM_DUP_MAILBOX_LIST, "");
-                return;
             }
+            bool bConnected = string.IsNullOrEmpty(ClsData.o365ConnError);
+            // The header is written once; it carries a connection error ahead of it.
             ClsRemDuplicate.GenerateReport("", "", true, ClsData.HSH_REM_DUP_MAILBOX_LIST, "");
+            if (!bConnected)
+                return;
             ExchangeCredentials adminCredentials = service.Credentials;
             List<string> lstMailboxes = ClsData.HSH_REM_DUP_MAILBOX_LIST.Keys.Cast<string>().Select(s => s.Split(new string[] { "^split^" }, StringSplitOptions.None)[0]).OrderBy(s => s).ToList();
             // A resumed run starts at the mailbox it stopped in.
