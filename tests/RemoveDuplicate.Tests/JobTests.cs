@@ -167,17 +167,17 @@ namespace RemoveDuplicate.Tests
         }
 
         [Fact]
-        public void AThrottlingErrorStartsTheProgramAgainWithARaisedThrottleTime()
+        public void AThrottlingErrorStartsTheProgramAgainWithTheThrottleTimeRaised()
         {
             Job job = new Job();
-            SetFolderError(job, "Server Unavailable.");
+            SetFolderError(job, "The server cannot service this request right now. Try again later.");
             System.Diagnostics.Process oblezo = job.Start();
             for (int i = 0; i < 300 && job.Read("thexit") == null; i++)
                 System.Threading.Thread.Sleep(100);
             // The relaunched run waits out the throttle time; a pause then leaves what it carries.
             File.WriteAllText(job.AppData + "o365stop.dat", "2");
             Assert.True(oblezo.WaitForExit(60000));
-            Assert.Matches("^0###" + Alice + "###90###pause###[0-9]+$", job.Read("prvcnt"));
+            Assert.Matches("^0###" + Alice + "###300###pause###[0-9]+$", job.Read("prvcnt"));
             Assert.Null(job.Read("O365EXE.dat"));
             Assert.Equal("a1,a2,a3,a4,a5,a6", job.Items(Alice, "Inbox"));
         }
@@ -195,7 +195,6 @@ namespace RemoveDuplicate.Tests
         [Fact]
         public void ThrottlingMessagesAreKnownIgnoringCase()
         {
-            Assert.True(DuplicateRemover.IsRelaunchOnThrottlingError("The server cannot service this request right now. Try again later."));
             Assert.True(DuplicateRemover.IsRelaunchOnThrottlingError("SERVER UNAVAILABLE"));
             Assert.False(DuplicateRemover.IsRelaunchOnThrottlingError("The mailbox database is temporarily unavailable."));
         }
