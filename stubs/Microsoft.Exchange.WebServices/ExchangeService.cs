@@ -22,13 +22,14 @@ namespace Microsoft.Exchange.WebServices.Data
         public FindFoldersResults FindFolders(WellKnownFolderName parentFolderName, SearchFilter searchFilter, FolderView view)
         {
             XDocument store = Load();
+            string sAddress = Address(store);
             XElement parent = WellKnownFolder(store, parentFolderName);
             IEnumerable<XElement> folders = view.Traversal == FolderTraversal.Deep ? parent.Descendants("folder") : parent.Elements("folder");
             SearchFilter.IsEqualTo filter = searchFilter as SearchFilter.IsEqualTo;
             return new FindFoldersResults(folders
                 .Where(f => filter == null || Equals(Value(f, filter.PropertyDefinition), filter.Value))
                 .Take(view.PageSize)
-                .Select(f => new Folder(f, Address(store), view.PropertySet)).ToList());
+                .Select(f => new Folder(f, sAddress, view.PropertySet)).ToList());
         }
 
         public FindItemsResults<Item> FindItems(FolderId parentFolderId, ItemView view)
