@@ -103,14 +103,18 @@ namespace Microsoft.Exchange.WebServices.Data
 
         private XElement WellKnownFolder(XDocument store, WellKnownFolderName name)
         {
-            return Mailbox(store).Descendants("folder").FirstOrDefault(f => (string)f.Attribute("wellknown") == name.ToString())
-                ?? throw new ServiceResponseException("The specified folder could not be found in the store.");
+            return MailboxFolder(store, f => (string)f.Attribute("wellknown") == name.ToString());
         }
 
         private XElement FolderById(XDocument store, FolderId id)
         {
             string sAddress = Address(store);
-            return Mailbox(store).Descendants("folder").FirstOrDefault(f => sAddress + Path(f) == id.UniqueId)
+            return MailboxFolder(store, f => sAddress + Path(f) == id.UniqueId);
+        }
+
+        private XElement MailboxFolder(XDocument store, Func<XElement, bool> match)
+        {
+            return Mailbox(store).Descendants("folder").FirstOrDefault(match)
                 ?? throw new ServiceResponseException("The specified folder could not be found in the store.");
         }
 
