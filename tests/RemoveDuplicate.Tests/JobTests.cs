@@ -111,9 +111,7 @@ namespace RemoveDuplicate.Tests
             Job job = new Job();
             job.Set("remdup.dat", "LOGIN", sLogin);
             File.WriteAllText(job.AppData + sSecretFile, sSecret);
-            string sStore = job.Store.ToString();
-            job.Run();
-            Assert.Equal(sStore, job.Store.ToString());
+            RunAndAssertNothingRemoved(job);
             Assert.Contains("(401) Unauthorized", job.Read("o365bkperror.dat"));
             Assert.Contains("(401) Unauthorized", File.ReadAllText(job.ReportFolder(Application.StartupPath) + "Report.txt"));
         }
@@ -123,9 +121,7 @@ namespace RemoveDuplicate.Tests
         {
             Job job = new Job();
             File.WriteAllText(job.AppData + "o365stop.dat", "1");
-            string sStore = job.Store.ToString();
-            job.Run();
-            Assert.Equal(sStore, job.Store.ToString());
+            RunAndAssertNothingRemoved(job);
             Assert.Null(job.Read("thexit"));
         }
 
@@ -134,9 +130,7 @@ namespace RemoveDuplicate.Tests
         {
             Job job = new Job();
             File.WriteAllText(job.AppData + "o365stop.dat", "2");
-            string sStore = job.Store.ToString();
-            job.Run();
-            Assert.Equal(sStore, job.Store.ToString());
+            RunAndAssertNothingRemoved(job);
             Assert.Equal("pause^split^0", job.Read("thexit"));
             Assert.Matches("^0######60###pause###[0-9]+$", job.Read("prvcnt"));
 
@@ -197,6 +191,13 @@ namespace RemoveDuplicate.Tests
         {
             Assert.True(DuplicateRemover.IsRelaunchOnThrottlingError("SERVER UNAVAILABLE"));
             Assert.False(DuplicateRemover.IsRelaunchOnThrottlingError("The mailbox database is temporarily unavailable."));
+        }
+
+        private static void RunAndAssertNothingRemoved(Job job)
+        {
+            string sStore = job.Store.ToString();
+            job.Run();
+            Assert.Equal(sStore, job.Store.ToString());
         }
 
         private static void SetFolderError(Job job, string sError)
