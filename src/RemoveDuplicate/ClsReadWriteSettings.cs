@@ -106,6 +106,10 @@ namespace RemoveDuplicate
                         {
                             ClsData.AVOID_THROTTLE = true;
                         }
+                        else
+                        {
+                            ClsData.AVOID_THROTTLE = false;
+                        }
                         return true;
                     }
                 }

@@ -78,6 +78,8 @@ namespace RemoveDuplicate.Tests
             job.Set("remdup.dat", "RETAIN", sRetain);
             job.Set("remdup.dat", "DELETEMODE", "HardDelete");
             job.Set("remdup.dat", "LOGIN", "MODERN");
+            // The job's folder, named without a trailing separator.
+            File.WriteAllText(job.AppData + "jobpath.dat", job.AppData.TrimEnd(Path.DirectorySeparatorChar));
             job.Run();
             Assert.Equal(sKept, job.Items(Alice, "Inbox"));
             Assert.Equal("d1,d2", job.Items(Alice, "Deleted Items"));
