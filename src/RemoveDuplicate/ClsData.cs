@@ -186,7 +186,7 @@ namespace RemoveDuplicate
         public static int MAX_DELETE_BATCH_SIZE = 50;
 
         public static string FILE_EXIT_PROCESS = "thexit";
-        public static string FILE_EXIT_PROCESS_ITMECNT = "prvcnt";
+        public static string FILE_EXIT_PROCESS_ITEMCNT = "prvcnt";
         public static string FILE_RETRY_CNT = "retrycnt";
         public static string BKP_EXCLUDELIST_FILE = "expexclude.dat";
 

@@ -106,7 +106,7 @@ namespace RemoveDuplicate
                     }
                 }
                 string sExitData = Util.ReadTxtFile(sObleZoAppDataPath + ClsData.FILE_EXIT_PROCESS, Encoding.UTF8, false);
-                string sExitDataCnt = Util.ReadTxtFile(sObleZoAppDataPath + ClsData.FILE_EXIT_PROCESS_ITMECNT, Encoding.UTF8, false);
+                string sExitDataCnt = Util.ReadTxtFile(sObleZoAppDataPath + ClsData.FILE_EXIT_PROCESS_ITEMCNT, Encoding.UTF8, false);
                 //RESUME
                 if (!string.IsNullOrEmpty(sExitData))
                 {
@@ -186,7 +186,7 @@ namespace RemoveDuplicate
                 // The resume files are deleted before processing starts. A later crash must
                 // therefore write them fresh, or the next start runs as a new job.
                 Util.DeleteFile(Util.FormatFolderPath(ClsData.sAppDataObleZoPath) + ClsData.FILE_EXIT_PROCESS);
-                Util.DeleteFile(Util.FormatFolderPath(ClsData.sAppDataObleZoPath) + ClsData.FILE_EXIT_PROCESS_ITMECNT);
+                Util.DeleteFile(Util.FormatFolderPath(ClsData.sAppDataObleZoPath) + ClsData.FILE_EXIT_PROCESS_ITEMCNT);
                 string sErrorData = "";
                 DuplicateRemover.RemoveDuplicatesFromOffice365ExchangeMailbox(sObleZoAppDataPath);
                 if (!string.IsNullOrEmpty(sErrorData))

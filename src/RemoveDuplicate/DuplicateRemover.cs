@@ -206,7 +206,7 @@ namespace RemoveDuplicate
                     return;
                 string sAppDataPath = Util.FormatFolderPath(ClsData.sAppDataObleZoPath);
                 Util.WriteTxtFile(sAppDataPath + ClsData.FILE_EXIT_PROCESS, sReason + "^split^" + ClsData.TOTAL_ITEMS_REMOVED, Encoding.UTF8);
-                Util.WriteTxtFile(sAppDataPath + ClsData.FILE_EXIT_PROCESS_ITMECNT, string.Join("###", ClsData.TOTAL_ITEMS_REMOVED, ClsData.sMailboxnameSrc, ClsData.CONST_THROTTLE_TIME, sReason, DateTime.Now.Ticks), Encoding.UTF8);
+                Util.WriteTxtFile(sAppDataPath + ClsData.FILE_EXIT_PROCESS_ITEMCNT, string.Join("###", ClsData.TOTAL_ITEMS_REMOVED, ClsData.sMailboxnameSrc, ClsData.CONST_THROTTLE_TIME, sReason, DateTime.Now.Ticks), Encoding.UTF8);
                 ClsData.CANCEL_OPERATION = true;
                 if (!bPause)
                 {
