@@ -221,8 +221,8 @@ namespace RemoveDuplicate
                 // The folder path is asked for as an extended MAPI property, because it is not
                 // among the first-class properties returned by a normal bind.
                 var pidTagFolderPath = new ExtendedPropertyDefinition(0x66B5, MapiPropertyType.String);
-                Folder TargetRootDir = Folder.Bind(service, Folder.Id, new PropertySet(BasePropertySet.FirstClassProperties) { pidTagFolderPath });
-                if (TargetRootDir.TryGetProperty(pidTagFolderPath, out folderPath))
+                Folder boundFolder = Folder.Bind(service, Folder.Id, new PropertySet(BasePropertySet.FirstClassProperties) { pidTagFolderPath });
+                if (boundFolder.TryGetProperty(pidTagFolderPath, out folderPath))
                 {
                     //replace the path separator and decode
                     sItemPath = Encoding.Unicode.GetString(HexStringToByteArray(BitConverter.ToString(Encoding.Unicode.GetBytes((string)folderPath)).Replace("FE-FF", "5C-00").Replace("-", "")));
