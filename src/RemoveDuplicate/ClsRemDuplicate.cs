@@ -240,9 +240,9 @@ namespace RemoveDuplicate
         /// </summary>
         /// <param name="sFolderPath"></param>
         /// <returns></returns>
-        public static bool DecideExcludeOrIncludeMigration(string sFolderPath, Microsoft.Exchange.WebServices.Data.Folder objFolder, Hashtable EXCLUDE_SUFLD_LIST)
+        public static bool DecideExcludeOrIncludeMigration(string sFolderPath, Microsoft.Exchange.WebServices.Data.Folder objFolder, Hashtable EXCLUDE_SUBFLD_LIST)
         {
-            bool loFlag = false;
+            bool bInclude = false;
             try
             {
                 // A folder with no subfolders is always included, whatever the exclusion list
@@ -254,24 +254,24 @@ namespace RemoveDuplicate
                 // EWS folder paths always use backslashes, whatever the local directory separator.
                 sFolderPath = sFolderPath.TrimEnd('\\') + "\\";
                 //Determine based on the whether the key exists
-                foreach (string keyval in EXCLUDE_SUFLD_LIST.Keys)
+                foreach (string keyval in EXCLUDE_SUBFLD_LIST.Keys)
                 {
                     // Substring matching means any key that contains this path as a prefix or
-                    // infix keeps the folder included. The comparison ignores case.
+                    // infix leaves the folder out. The comparison ignores case.
                     if (keyval.ToLower().Contains(sFolderPath.ToLower()))
                     {
-                        loFlag = false;
+                        bInclude = false;
                         break;
                     }
                     else
                     {
                         // With an empty exclusion list this stays false, so folders that have
                         // subfolders are then excluded.
-                        loFlag = true;
+                        bInclude = true;
                     }
                 }
                 //Determine based on the values
-                if (loFlag)
+                if (bInclude)
                 {
                     try
                     {
@@ -279,16 +279,16 @@ namespace RemoveDuplicate
                         // key throws on ToString, the catch swallows it, and the folder stays
                         // included.
                         sFolderPath = sFolderPath.TrimEnd('\\');
-                        if (EXCLUDE_SUFLD_LIST[sFolderPath].ToString().ToLower() == "true")
+                        if (EXCLUDE_SUBFLD_LIST[sFolderPath].ToString().ToLower() == "true")
                         {
-                            loFlag = false;
+                            bInclude = false;
                         }
                     }
                     catch { }
                 }
             }
             catch { }
-            return loFlag;
+            return bInclude;
         }
         /// <summary>
         /// Returns all hidden folders
