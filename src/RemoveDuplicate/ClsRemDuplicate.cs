@@ -115,7 +115,7 @@ namespace RemoveDuplicate
                     {
                         // The exit file holds fields split by "^split^", and its second field is
                         // the removed-item count carried over from the previous run.
-                        ClsData.TOTAL_ITEMS_REMOVED = Convert.ToInt64(sMessageArr[1].ToString());
+                        ClsData.TOTAL_ITEMS_REMOVED = Convert.ToInt64(sMessageArr[1]);
                     }
                     // A pending exit file means this run resumes an earlier one, so the existing
                     // report is appended to rather than rebuilt.
@@ -135,10 +135,10 @@ namespace RemoveDuplicate
                             {
                                 // This count overrides the one taken from the exit file just
                                 // above.
-                                ClsData.TOTAL_ITEMS_REMOVED = Convert.ToInt64(sMessageArrCnt[0].ToString());
-                                ClsData.PrvMailboxname = sMessageArrCnt[1].ToString();
+                                ClsData.TOTAL_ITEMS_REMOVED = Convert.ToInt64(sMessageArrCnt[0]);
+                                ClsData.PrvMailboxname = sMessageArrCnt[1];
                                 ClsData.CONST_THROTTLE_TIME = Convert.ToInt32(sMessageArrCnt[2]);
-                                ClsData.RELAUNCH_ERROR = sMessageArrCnt[3].ToString();
+                                ClsData.RELAUNCH_ERROR = sMessageArrCnt[3];
                                 iRelaunchTime = Convert.ToInt64(sMessageArrCnt[4]);
                             }
                             // Ticks come from DateTime.Now on the earlier run, so they are local
