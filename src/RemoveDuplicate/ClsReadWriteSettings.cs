@@ -55,7 +55,6 @@ namespace RemoveDuplicate
                     if (!string.IsNullOrEmpty(sLines))
                     {
                         string sData = "";
-                        sData = "";
                         // A "demo" value of exactly "30" keeps the 30-mail limit. Any other value,
                         // including a missing key read as empty, lifts it.
                         libedbutil.Util.ReadMigrationSettings("demo", ref sData, sLines);
@@ -68,7 +67,6 @@ namespace RemoveDuplicate
                             ClsData.ALLOW_ONLY_30MAILS = false;
                         }
 
-                        sData = "";
                         libedbutil.Util.ReadMigrationSettings("lapptype", ref ClsData.OFFICE_OPER_TYPE, sLines);
 
                         return true;
@@ -100,7 +98,6 @@ namespace RemoveDuplicate
                         // folder. It is only read when the settings file is non-empty.
                         GetExcludedFoldersDetails(libedbutil.Util.FormatFolderPath(sTmpPath) + ClsData.BKP_EXCLUDELIST_FILE);
 
-                        sData = "";
                         libedbutil.Util.ReadMigrationSettings("avdthrotl", ref sData, sLines);
                         if (sData == "1")
                         {
@@ -125,8 +122,7 @@ namespace RemoveDuplicate
         /// </summary>
         public static bool ReadServerConSettings(string sTmpPath)
         {
-            string sData = "";
-            sData = libedbutil.Util.FormatFolderPath(sTmpPath) + ClsData.FILE_SRVR_CONN_DETAILS_SRC;
+            string sData = libedbutil.Util.FormatFolderPath(sTmpPath) + ClsData.FILE_SRVR_CONN_DETAILS_SRC;
 
             if (libedbutil.Util.FileExists(sData))
             {
