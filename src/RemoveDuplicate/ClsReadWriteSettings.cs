@@ -184,9 +184,9 @@ namespace RemoveDuplicate
                 string[] sList = sInData.Split(new string[] { "^split^" }, System.StringSplitOptions.RemoveEmptyEntries);
                 if (sList.Length == 3)
                 {
-                    ClsData.O365_LIVEEXCH_CON_METHOD_SRC = sList[0].ToString();
-                    ClsData.O365_LIVEEXCH_CON_OPTION_SRC = sList[1].ToString();
-                    ClsData.O365_LIVEEXCH_AUTODISC_SRC = sList[2].ToString();
+                    ClsData.O365_LIVEEXCH_CON_METHOD_SRC = sList[0];
+                    ClsData.O365_LIVEEXCH_CON_OPTION_SRC = sList[1];
+                    ClsData.O365_LIVEEXCH_AUTODISC_SRC = sList[2];
 
                     // These checks default an empty method or option to "1". With
                     // RemoveEmptyEntries and a length check of 3, neither part can be empty when
