@@ -122,11 +122,11 @@ namespace RemoveDuplicate
         /// </summary>
         public static bool ReadServerConSettings(string sTmpPath)
         {
-            string sData = libedbutil.Util.FormatFolderPath(sTmpPath) + ClsData.FILE_SRVR_CONN_DETAILS_SRC;
+            string sFilePath = libedbutil.Util.FormatFolderPath(sTmpPath) + ClsData.FILE_SRVR_CONN_DETAILS_SRC;
 
-            if (libedbutil.Util.FileExists(sData))
+            if (libedbutil.Util.FileExists(sFilePath))
             {
-                string sLines = libedbutil.Util.ReadAllText(sData);
+                string sLines = libedbutil.Util.ReadAllText(sFilePath);
 
                 if (!string.IsNullOrEmpty(sLines))
                 {
